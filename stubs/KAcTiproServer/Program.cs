@@ -179,8 +179,8 @@ namespace KAcTiproServer
 
     /// <summary>
     /// Mono's WCF sends the fault of a FaultException with no RelatesTo header, so the client never
-    /// matches it to its request. This builds a Sender fault with the exception's message and the
-    /// request's message id.
+    /// matches it to its request, and it cannot write the fault code of FaultException(string). This
+    /// builds a Sender fault with the exception's message and the request's message id.
     /// </summary>
     class FaultReplyBehavior : IServiceBehavior, IErrorHandler
     {
