@@ -25,10 +25,15 @@ namespace KAcTiproServer
             return items == null ? Convert.ToString(value) : "{" + string.Join(", ", Array.ConvertAll(items, Show)) + "}";
         }
 
+        static void Print(string operation, params object[] arguments)
+        {
+            Console.WriteLine(operation + " " + string.Join(" ", Array.ConvertAll(arguments, Show)));
+        }
+
         /// <summary>Prints the call, then refuses it when this session has not logged in.</summary>
         void Received(string operation, params object[] arguments)
         {
-            Console.WriteLine(operation + " " + string.Join(" ", Array.ConvertAll(arguments, Show)));
+            Print(operation, arguments);
             if (user == null)
             {
                 throw new FaultException(operation + ": the session has not logged in");
@@ -50,7 +55,7 @@ namespace KAcTiproServer
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
-            Console.WriteLine("ProgramLogin " + Show(pDataIN));
+            Print("ProgramLogin", (object)pDataIN);
             string name = pDataIN != null && pDataIN.Length > 0 ? Convert.ToString(pDataIN[0]) : null;
             pDataOUT = null;
             if (string.IsNullOrEmpty(name))

@@ -18,6 +18,8 @@ namespace KAcTiproBD.Tests
         readonly List<string> lines = new List<string>();
         Process process;
 
+        static readonly string Program = FindProgram();
+
         public AppServer()
         {
             Start();
@@ -32,6 +34,17 @@ namespace KAcTiproBD.Tests
             return port.ToString();
         }
 
+        /// <summary>The stand-in's build, found from the repository that holds these tests.</summary>
+        static string FindProgram()
+        {
+            string directory = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(directory, "stubs")))
+            {
+                directory = Path.GetDirectoryName(directory);
+            }
+            return Path.Combine(directory, "stubs", "KAcTiproServer", "bin", "Debug", "net48", "KAcTiproServer.exe");
+        }
+
         /// <summary>Starts a new server process on this port and forgets what the last one printed.</summary>
         public void Start()
         {
@@ -39,13 +52,7 @@ namespace KAcTiproBD.Tests
             {
                 lines.Clear();
             }
-            string directory = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "stubs")))
-            {
-                directory = Path.GetDirectoryName(directory);
-            }
-            string program = Path.Combine(directory, "stubs", "KAcTiproServer", "bin", "Debug", "net48", "KAcTiproServer.exe");
-            ProcessStartInfo start = new ProcessStartInfo("mono", program + " " + Port)
+            ProcessStartInfo start = new ProcessStartInfo("mono", Program + " " + Port)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

@@ -112,21 +112,13 @@ namespace KAcTiproBD.Tests
         }
 
         [Fact]
-        public void ProgramLoginWithNoServerReturnsZeroAndTheTransportMessage()
+        public void WithNoServerProgramLoginReturnsZeroAndDisposeAbortsTheFaultedChannel()
         {
-            using KAcTipro client = new KAcTipro();
+            KAcTipro client = new KAcTipro();
             client.Set_Appserver("localhost", AppServer.FreePort());
             Assert.Equal(0, client.ProgramLogin(new object[] { "ana", "clave" }, out object data_out, out string error));
             Assert.Equal(0, data_out);
             Assert.False(string.IsNullOrEmpty(error));
-        }
-
-        [Fact]
-        public void DisposeAbortsAChannelThatFaultedOnOpening()
-        {
-            KAcTipro client = new KAcTipro();
-            client.Set_Appserver("localhost", AppServer.FreePort());
-            client.ProgramLogin(new object[] { "ana", "clave" }, out object data_out, out string error);
             client.Dispose();
         }
     }
