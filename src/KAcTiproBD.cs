@@ -62,9 +62,10 @@ namespace KAcTiproBD
         }
 
         /// <summary>
-        /// Forwards a dataset delta. On a communication error or timeout it reconnects, logs in
-        /// again and retries once. An exception from the retry is not caught here and leaves the
-        /// method as it is, not as a COMException.
+        /// Forwards a dataset delta. On a communication error it reconnects, logs in again and
+        /// retries once. An exception from the retry is not caught here and leaves the method as it
+        /// is, not as a COMException. A timeout is not retried, as the server may already have
+        /// applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -97,14 +98,7 @@ namespace KAcTiproBD
             }
             catch (TimeoutException ex)
             {
-                this.InicializaServer();
-                object varApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (varApplyUpdates == null)
-                {
-                    return DBNull.Value;
-                }
-                return varApplyUpdates;
+                throw new global::System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -326,13 +320,17 @@ namespace KAcTiproBD
 
         /// <summary>
         /// Stores the arguments before building the channel so a later reconnect uses the same
-        /// endpoint values.
+        /// endpoint values. The channel that the new one replaces is aborted.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
             KactusDiscovery.ServiceWrapper<ServiceReference.IKAcTiproWCF> oServiceWrapper = new KactusDiscovery.ServiceWrapper<ServiceReference.IKAcTiproWCF>(valueA, valueB);
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = oServiceWrapper.Channel;
         }
 
@@ -552,8 +550,9 @@ namespace KAcTiproBD
         }
 
         /// <summary>
-        /// The retry casts pDataIN again and calls the service once on the rebuilt channel. An
-        /// exception from that call is not caught.
+        /// After a communication error the retry casts pDataIN again and calls the service once on
+        /// the rebuilt channel. An exception from that call is not caught. A timeout is not retried,
+        /// as the server may already have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -580,12 +579,7 @@ namespace KAcTiproBD
             }
             catch (TimeoutException ex)
             {
-                this.InicializaServer();
-                object[] pDataINTemp = (object[])pDataIN;
-                object[] pDataOUTTemp;
-                int mintExito = com.EjecutarSQL(pDataINTemp, out pDataOUTTemp, out pStError);
-                pDataOUT = pDataOUTTemp;
-                return mintExito;
+                throw new global::System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

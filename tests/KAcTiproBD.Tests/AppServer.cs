@@ -73,6 +73,12 @@ namespace KAcTiproBD.Tests
             process.WaitForExit();
         }
 
+        /// <summary>Stops or continues the server process with a signal such as STOP or CONT.</summary>
+        public void Signal(string name)
+        {
+            Process.Start("kill", "-" + name + " " + process.Id).WaitForExit();
+        }
+
         /// <summary>Waits up to 20 seconds for a line that starts with the given text.</summary>
         public bool Printed(string line)
         {

@@ -1,5 +1,9 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KAcTiproBD.Tests
@@ -98,6 +102,33 @@ namespace KAcTiproBD.Tests
             KAcTipro generic = LoseTheServer(lost);
             error = Assert.Throws<COMException>(() => generic.Generic(new object[] { 1 }, out object data_out));
             Assert.Matches(@"^System\.ServiceModel\.\w+Exception" + Inactivity + "$", error.Message);
+        }
+
+        /// <summary>
+        /// Makes the call time out after two seconds on a stopped server of its own, which
+        /// continues two seconds later and then runs the request that it had received.
+        /// </summary>
+        static COMException TimeOut(Action<KAcTipro> call)
+        {
+            using AppServer slow = new AppServer();
+            using KAcTipro client = JobTests.Connect(slow);
+            ((IContextChannel)typeof(KAcTipro).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromSeconds(2);
+            slow.Signal("STOP");
+            Task<COMException> timedOut = Task.Run(() => Assert.Throws<COMException>(() => call(client)));
+            Thread.Sleep(4000);
+            slow.Signal("CONT");
+            return timedOut.Result;
+        }
+
+        [Fact]
+        public void ATimedOutUpdateOrStatementIsNotSentAgain()
+        {
+            object ownerData = null;
+            COMException error = TimeOut(client => client.AS_ApplyUpdates("dsp", new object[] { 1 }, -1, out int errors, ref ownerData));
+            Assert.Equal("System.TimeoutException" + Inactivity, error.Message);
+
+            error = TimeOut(client => client.EjecutarSQL(new object[] { "DELETE FROM EMPLEADOS" }, out object data_out, out string text));
+            Assert.Equal("System.TimeoutException  " + Inactivity, error.Message);
         }
 
         [Fact]
