@@ -186,8 +186,7 @@ namespace KAcTiproBD
 
             try
             {
-                object varDataRequest = com.AS_DataRequest(ProviderName, arreglo);
-                return varDataRequest;
+                return com.AS_DataRequest(ProviderName, arreglo);
             }
             catch (FaultException ex)
             {
@@ -196,8 +195,7 @@ namespace KAcTiproBD
             catch (CommunicationException ex)
             {
                 this.InicializaServer();
-                object varDataRequest = com.AS_DataRequest(ProviderName, arreglo);
-                return varDataRequest;
+                return com.AS_DataRequest(ProviderName, arreglo);
             }
             catch (TimeoutException ex)
             {
@@ -213,8 +211,7 @@ namespace KAcTiproBD
         {
             try
             {
-                object varGetProviderNames = com.AS_GetProviderNames();
-                return varGetProviderNames;
+                return com.AS_GetProviderNames();
             }
             catch (FaultException ex)
             {
@@ -223,8 +220,7 @@ namespace KAcTiproBD
             catch (CommunicationException ex)
             {
                 this.InicializaServer();
-                object varGetProviderNames = com.AS_GetProviderNames();
-                return varGetProviderNames;
+                return com.AS_GetProviderNames();
             }
             catch (TimeoutException ex)
             {
@@ -240,8 +236,7 @@ namespace KAcTiproBD
         {
             try
             {
-                object varGetParams = com.AS_GetParams(ProviderName, ref OwnerData);
-                return varGetParams;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -250,8 +245,7 @@ namespace KAcTiproBD
             catch (CommunicationException ex)
             {
                 this.InicializaServer();
-                object varGetParams = com.AS_GetParams(ProviderName, ref OwnerData);
-                return varGetParams;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException ex)
             {
@@ -267,8 +261,7 @@ namespace KAcTiproBD
         {
             try
             {
-                object varRowRequest = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return varRowRequest;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -277,8 +270,7 @@ namespace KAcTiproBD
             catch (CommunicationException ex)
             {
                 this.InicializaServer();
-                object varRowRequest = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return varRowRequest;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException ex)
             {
@@ -426,8 +418,7 @@ namespace KAcTiproBD
         {
             try
             {
-                DateTime DateFecha = com.BuscarFechaServidor();
-                return DateFecha;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -503,8 +494,7 @@ namespace KAcTiproBD
             try
             {
                 object[] pDataINTemp = (object[])pDataIN;
-                int mintExito = com.GenerarRMT(pDataINTemp);
-                return mintExito;
+                return com.GenerarRMT(pDataINTemp);
             }
             catch (FaultException ex)
             {
