@@ -118,14 +118,14 @@ namespace KAcTiproBD
                 CommandText = "";
             }
 
-            if ((Params is System.DBNull))
+            if (Params is DBNull)
             {
                 Params = "";
             }
 
             object[] arreglo;
 
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[] && !(Params is DBNull))
             {
                 arreglo = (object[])Params;
             }
@@ -174,7 +174,7 @@ namespace KAcTiproBD
         public object AS_DataRequest(string ProviderName, object Data)
         {
             object[] arreglo;
-            if (!(Data is System.DBNull))
+            if (!(Data is DBNull))
             {
                 arreglo = (object[])Data;
             }
@@ -339,7 +339,7 @@ namespace KAcTiproBD
             try
             {
                 g_data_in = p_data_in;
-                object[] Datalogin = (object[])(p_data_in);
+                object[] Datalogin = (object[])p_data_in;
                 object[] DataLoginOut;
                 int mintExito = com.ProgramLogin(Datalogin, out DataLoginOut, out p_txtError);
 
@@ -375,14 +375,14 @@ namespace KAcTiproBD
         public int Generic(object pDataIN, out object pDataOUT)
         {
             object[] PArrReturnDSet;
-            if ((pDataIN is System.DBNull))
+            if (pDataIN is DBNull)
             {
                 PArrReturnDSet = new object[1];
                 PArrReturnDSet[0] = "";
             }
             else
             {
-                PArrReturnDSet = (object[])(pDataIN);
+                PArrReturnDSet = (object[])pDataIN;
             }
 
             try
