@@ -374,21 +374,21 @@ namespace KAcTiproBD
         /// </summary>
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] PArrReturnDSet;
+            object[] pDataINTemp;
             if (pDataIN is DBNull)
             {
-                PArrReturnDSet = new object[1];
-                PArrReturnDSet[0] = "";
+                pDataINTemp = new object[1];
+                pDataINTemp[0] = "";
             }
             else
             {
-                PArrReturnDSet = (object[])pDataIN;
+                pDataINTemp = (object[])pDataIN;
             }
 
             try
             {
                 object[] pDataOUTTemp;
-                int mintExito = com.Generic(PArrReturnDSet, out pDataOUTTemp);
+                int mintExito = com.Generic(pDataINTemp, out pDataOUTTemp);
                 pDataOUT = pDataOUTTemp;
                 return mintExito;
             }
